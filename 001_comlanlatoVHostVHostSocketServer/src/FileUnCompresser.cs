@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+
+namespace com.lanlato.VHost.VHostSocket.ServerManager
+{
+    public class FileUnCompresser 
+    {
+        private static RegistryKey the_Reg = null;
+        static private bool isExists()
+        {
+            // WinRAR is located through its App Paths registry entry. The default value holds the
+            // full path to WinRAR.exe.
+            the_Reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\WinRAR.exe");
+            // The opened key is kept in a static field, so that unCompressRAR can read the path
+            // and then close the key.
+            return the_Reg != null && !string.IsNullOrEmpty(Convert.ToString(the_Reg.GetValue("")));
+        }
+
+
+        static public bool unCompressRAR(string rarPath, string unRarPath)
+        {
+            if (!isExists())
+            {
+                throw new Exception("Can not find WinRAR.exe in this system!");
+            }
+            try
+            {
+                string filePath = the_Reg.GetValue("").ToString();
+                // Closed right after use. Each call reopens the key through isExists.
+                the_Reg.Close();
+                if (!System.IO.Directory.Exists(unRarPath))
+                {
+                    System.IO.Directory.CreateDirectory(unRarPath);
+                }
+                // The "x" command extracts while keeping folder paths. "-y" answers yes to all
+                // prompts so the hidden process never waits for input.
+                string Parameters = "x \"" + rarPath + "\" \"" + unRarPath + "\" -y";
+                ProcessStartInfo StartInfo = new ProcessStartInfo();
+                StartInfo.FileName = filePath;
+                StartInfo.Arguments = Parameters;
+                StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                Process p = new Process();
+                p.StartInfo = StartInfo;
+                p.Start();
+                // Blocks until WinRAR exits. The exit code is not inspected, so true is returned
+                // even if extraction failed.
+                p.WaitForExit();
+                p.Close();
+            }
+            catch (Exception e)
+            {
+                throw e;
+            }
+            return true;
+        }
+
+
+    }
+
+
+}
