@@ -77,7 +77,10 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
            wtsetting.OmitXmlDeclaration = false;
            wtsetting.NewLineHandling = NewLineHandling.None;
            
-           using (XmlWriter xmlWt = XmlWriter.Create(outputStream, wtsetting))
+           // The XmlWriter encodes through a StreamWriter: writing to the stream itself, it flushes
+           // the encoder at its close in a way that Mono's GB2312 encoder refuses ("Conversion buffer
+           // overflow").
+           using (XmlWriter xmlWt = XmlWriter.Create(new StreamWriter(outputStream, m_xmlencoding), wtsetting))
            {
                xmlWt.WriteStartElement("scp");//====自行定义的根节点
 
@@ -139,7 +142,7 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
            wtsetting.NewLineHandling = NewLineHandling.None;
            
 
-           using (XmlWriter xmlWt = XmlWriter.Create(outputStream, wtsetting))
+           using (XmlWriter xmlWt = XmlWriter.Create(new StreamWriter(outputStream, m_xmlencoding), wtsetting))
            {
                xmlWt.WriteStartElement("scp");//====自行定义的根节点
 
@@ -194,7 +197,7 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
            wtsetting.OmitXmlDeclaration = false;
            wtsetting.NewLineHandling = NewLineHandling.None;
 
-           using (XmlWriter xmlWt = XmlWriter.Create(outputStream, wtsetting))
+           using (XmlWriter xmlWt = XmlWriter.Create(new StreamWriter(outputStream, m_xmlencoding), wtsetting))
            {
                xmlWt.WriteStartElement("scp");//====自行定义的根节点
 
