@@ -1,15 +1,44 @@
 using System.Text;
+using com.lanlato.VHost.VHostSocket.ServerManager;
 using Xunit;
 
 namespace VHostSystem.Tests
 {
     [Collection("service")]
-    public class ServiceTests
+    public class ServiceTests : HostState
     {
-        private static string request(string encoding, string action)
+        private static string request(string encoding, string action, string password = "")
         {
             return "<?xml version=\"1.0\" encoding=\"" + encoding + "\"?><scp><command><action>" + action
-                + "</action></command><security><cltrid>1</cltrid></security></scp>";
+                + "</action><PassWord>" + password + "</PassWord></command><security><cltrid>1</cltrid></security></scp>";
+        }
+
+        private static string siteList(string password)
+        {
+            return Encoding.UTF8.GetString(ServiceFixture.send(Encoding.UTF8.GetBytes(request("UTF-8", "get:webseites", password))));
+        }
+
+        [Fact]
+        public void the_site_list_gives_the_host_headers_of_the_running_sites()
+        {
+            Server.createWebSite("61", "named", "80", "/srv/n", "n.example", false);
+            Server.getWebSiteByID("61").addBindDomain("www.n.example");
+            Server.createWebSite("62", "any", "80", "/srv/a", "", false);
+            Server.createWebSite("63", "stopped", "80", "/srv/s", "s.example", false);
+            Server.getWebSiteByID("63").Stop();
+
+            string reply = siteList("&lt;password&gt;");
+            Assert.Contains("<result code=\"2000\">", reply);
+            Assert.Contains("<msg>n.example;www.n.example;*.*.*.*;</msg>", reply);
+            Assert.Contains("<result code=\"50000\">", siteList("wrong"));
+        }
+
+        [Fact]
+        public void a_wrong_password_when_no_site_runs_is_answered_iis_is_empty()
+        {
+            string reply = siteList("wrong");
+            Assert.Contains("<result code=\"4000\">", reply);
+            Assert.Contains("<msg>IIS is Empty!</msg>", reply);
         }
 
         [Fact]
