@@ -222,9 +222,6 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             {
                 DirectoryInfo dir = new DirectoryInfo(@targetPath);
                 filesize = GetDirectoryFileSize(dir, ref num, ref file_num);
-                // Reduces the folder count by one for the top folder, though the recursion never
-                // counts it.
-                num = (num > 0) ? num - 1 : num; //剔除顶级目录
             }
 
             return string.Format("{0}; {1}; {2}", num, file_num, filesize);
