@@ -108,6 +108,11 @@ namespace System.DirectoryServices
         {
             return new COMException("The system cannot find the path specified: " + path, unchecked((int)0x80070003));
         }
+
+        internal static COMException exists(string path)
+        {
+            return new COMException("Cannot create a file when that file already exists: " + path, unchecked((int)0x800700B7));
+        }
     }
 
     public class DirectoryEntry : IDisposable
@@ -206,7 +211,7 @@ namespace System.DirectoryServices
                 if (m_isNew)
                 {
                     if (Metabase.child(target, Name) != null)
-                        throw new COMException("Cannot create a file when that file already exists: " + m_path, unchecked((int)0x800700B7));
+                        throw Metabase.exists(m_path);
                     XElement created = new XElement("entry", new XAttribute("name", Name), new XAttribute("class", m_className));
                     target.Add(created);
                     target = created;
@@ -281,17 +286,16 @@ namespace System.DirectoryServices
         /// <summary>A new entry, saved by its CommitChanges; a name that is there throws.</summary>
         public DirectoryEntry Add(string name, string schemaClassName)
         {
-            string path = m_parent.Path.TrimEnd('/') + "/" + name;
             if (Metabase.child(m_parent.existing(Metabase.load()), name) != null)
-                throw new COMException("Cannot create a file when that file already exists: " + path, unchecked((int)0x800700B7));
-            return new DirectoryEntry(path, schemaClassName, true);
+                throw Metabase.exists(pathOf(name));
+            return new DirectoryEntry(pathOf(name), schemaClassName, true);
         }
 
         public DirectoryEntry Find(string name, string schemaClassName)
         {
             XElement found = Metabase.child(m_parent.existing(Metabase.load()), name);
             if (found == null || (schemaClassName != null && !string.Equals((string)found.Attribute("class"), schemaClassName, StringComparison.OrdinalIgnoreCase)))
-                throw Metabase.notFound(m_parent.Path + "/" + name);
+                throw Metabase.notFound(pathOf(name));
             return entry(found);
         }
 
@@ -314,7 +318,12 @@ namespace System.DirectoryServices
 
         private DirectoryEntry entry(XElement element)
         {
-            return new DirectoryEntry(m_parent.Path.TrimEnd('/') + "/" + (string)element.Attribute("name"), (string)element.Attribute("class"), false);
+            return new DirectoryEntry(pathOf((string)element.Attribute("name")), (string)element.Attribute("class"), false);
+        }
+
+        private string pathOf(string name)
+        {
+            return m_parent.Path.TrimEnd('/') + "/" + name;
         }
     }
 

@@ -50,33 +50,26 @@ namespace DiskQuotaTypeLibrary
         public DIDiskQuotaUser AddUser(string logonName)
         {
             string sid = TranslateLogonNameToSID(logonName);
-            StateFile.Update(FileName, Seed, doc =>
+            XDocument saved = StateFile.Update(FileName, Seed, doc =>
             {
                 if (Entry(doc, m_volume, sid) == null)
                     Volume(doc, m_volume).Add(new XElement("user", new XAttribute("sid", sid), new XAttribute("name", logonName),
                         new XAttribute("QuotaLimit", -1), new XAttribute("QuotaThreshold", -1), new XAttribute("QuotaUsed", 0)));
             });
-            return new QuotaUser(m_volume, sid);
+            return new QuotaUser(m_volume, sid, Entry(saved, m_volume, sid));
         }
 
         /// <summary>The volume's entry for a SID, or null when it holds none.</summary>
         public DIDiskQuotaUser FindUser(object sid)
         {
-            if (Entry(StateFile.Load(FileName, Seed), m_volume, Convert.ToString(sid)) == null)
-                return null;
-            return new QuotaUser(m_volume, Convert.ToString(sid));
+            XElement found = Entry(StateFile.Load(FileName, Seed), m_volume, Convert.ToString(sid));
+            return found == null ? null : new QuotaUser(m_volume, Convert.ToString(sid), found);
         }
 
         public void DeleteUser(DIDiskQuotaUser user)
         {
             QuotaUser entry = (QuotaUser)user;
-            StateFile.Update(FileName, Seed, doc =>
-            {
-                XElement found = Entry(doc, entry.Volume, entry.Sid);
-                if (found == null)
-                    throw new ArgumentException("the volume has no quota entry for " + entry.Sid);
-                found.Remove();
-            });
+            StateFile.Update(FileName, Seed, doc => Existing(doc, entry.Volume, entry.Sid).Remove());
         }
 
         internal static XDocument Seed()
@@ -97,6 +90,15 @@ namespace DiskQuotaTypeLibrary
             return doc.Root.Elements("volume").Where(v => (string)v.Attribute("name") == volume)
                 .Elements("user").FirstOrDefault(u => (string)u.Attribute("sid") == sid);
         }
+
+        /// <summary>The volume's entry for a SID; one that the volume no longer holds throws.</summary>
+        internal static XElement Existing(XDocument doc, string volume, string sid)
+        {
+            XElement found = Entry(doc, volume, sid);
+            if (found == null)
+                throw new InvalidOperationException("the volume has no quota entry for " + sid);
+            return found;
+        }
     }
 
     internal class QuotaUser : DIDiskQuotaUser
@@ -105,11 +107,11 @@ namespace DiskQuotaTypeLibrary
         internal readonly string Sid;
         private XElement m_entry;
 
-        internal QuotaUser(string volume, string sid)
+        internal QuotaUser(string volume, string sid, XElement entry)
         {
             Volume = volume;
             Sid = sid;
-            Invalidate();
+            m_entry = entry;
         }
 
         public double QuotaLimit
@@ -132,20 +134,13 @@ namespace DiskQuotaTypeLibrary
         /// <summary>Drops the values read before, so that the next read sees the volume's table.</summary>
         public void Invalidate()
         {
-            m_entry = DiskQuotaControlClass.Entry(StateFile.Load(DiskQuotaControlClass.FileName, DiskQuotaControlClass.Seed), Volume, Sid);
-            if (m_entry == null)
-                throw new InvalidOperationException("the volume has no quota entry for " + Sid);
+            m_entry = DiskQuotaControlClass.Existing(StateFile.Load(DiskQuotaControlClass.FileName, DiskQuotaControlClass.Seed), Volume, Sid);
         }
 
         private void write(string name, double value)
         {
-            XDocument doc = StateFile.Update(DiskQuotaControlClass.FileName, DiskQuotaControlClass.Seed, d =>
-            {
-                XElement entry = DiskQuotaControlClass.Entry(d, Volume, Sid);
-                if (entry == null)
-                    throw new InvalidOperationException("the volume has no quota entry for " + Sid);
-                entry.SetAttributeValue(name, value);
-            });
+            XDocument doc = StateFile.Update(DiskQuotaControlClass.FileName, DiskQuotaControlClass.Seed,
+                d => DiskQuotaControlClass.Existing(d, Volume, Sid).SetAttributeValue(name, value));
             m_entry = DiskQuotaControlClass.Entry(doc, Volume, Sid);
         }
     }
