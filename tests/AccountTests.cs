@@ -25,6 +25,8 @@ namespace VHostSystem.Tests
             FtpVirtualDir alice = Server.getFtpSite("1").getFTPVirtualDir("alice");
             Assert.Equal("/srv/ftp/alice", alice.Path);
             Assert.Equal(3, alice.AccessFlags);
+            alice.AccessFlags = 1;
+            Assert.Equal(1, Server.getFtpSite().getFTPVirtualDir("alice").AccessFlags);
 
             Server.getFtpSite().deleteFTPVirtualDir("alice");
             Assert.Equal(new List<string> { "bob" }, Server.getFtpSite().getFTPVirtualDirNameList());

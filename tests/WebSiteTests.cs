@@ -153,7 +153,6 @@ namespace VHostSystem.Tests
             s.ServerAutoStart = false;
             s.AppPoolId = AppPool.Classic;
             s.AccessScript = true;
-            Assert.True(s.AccessScript);
 
             WebSite again = site("33");
             Assert.Equal("/srv/p2", again.RootPath);
@@ -167,6 +166,7 @@ namespace VHostSystem.Tests
             Assert.Equal("props2", again.ServerComment);
             Assert.Equal(AppPool.Classic, again.AppPoolId);
             Assert.Equal("33", again.IdentityID);
+            Assert.True(again.AccessScript);
         }
 
         [Fact]

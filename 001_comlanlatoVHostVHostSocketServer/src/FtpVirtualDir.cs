@@ -15,7 +15,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             {
                 return Convert.ToInt32(m_vdirEntry.Properties["AccessFlags"][0]);
             }
-            set { m_vdirEntry.Properties["AccessFlags"][0] = value; }
+            set { m_vdirEntry.Properties["AccessFlags"][0] = value; m_vdirEntry.CommitChanges(); }
         }
     }
 }

@@ -400,6 +400,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             set
             {
                 m_rootEntry.Properties["AccessScript"][0] = value;
+                m_rootEntry.CommitChanges();
             }
         }
 
