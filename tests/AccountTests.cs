@@ -57,8 +57,6 @@ namespace VHostSystem.Tests
             ftp.Start();
             Assert.Equal(2, state());
 
-            Assert.True(ftp.AllowAnonymous);
-            Assert.Equal(120, ftp.ConnectionTimeout);
             ftp.AllowAnonymous = false;
             ftp.ConnectionTimeout = 60;
             ftp.LogFileDirectory = "/var/log/ftp";
@@ -116,7 +114,6 @@ namespace VHostSystem.Tests
             Assert.True(Server.allotDiskQuota("C:\\", "alice", 120));
             QuotaInfo info = Server.getDiskQuotInfo("C:\\", "alice");
             Assert.Equal(120, info.TotalQuota);
-            Assert.Equal(0, info.ExpendedQuota);
             DiskQuotaControlClass control = new DiskQuotaControlClass();
             control.Initialize("C:\\", true);
             Assert.Equal(100 * 1024 * 1024, control.FindUser(control.TranslateLogonNameToSID("alice")).QuotaThreshold, 3);

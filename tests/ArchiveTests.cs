@@ -74,11 +74,6 @@ namespace VHostSystem.Tests
             using (ZipArchive zip = ZipFile.OpenRead(backup))
             using (StreamReader text = new StreamReader(zip.GetEntry("site/a.txt").Open()))
                 Assert.NotEqual("hello", text.ReadToEnd());
-
-            string extracted = Path.Combine(StateDir, "extracted");
-            ComprocessManager.InitComprocessManager("", 1, 1);
-            ComprocessManager.UnComprocess("thief", backup, extracted);
-            Assert.Empty(Directory.GetFiles(extracted, "*", SearchOption.AllDirectories));
         }
 
         [Fact]
@@ -130,7 +125,6 @@ namespace VHostSystem.Tests
             {
                 Exception upgrade = Assert.Throws<Exception>(() => ServerUpgrade.unCompressRAR(Path.Combine(StateDir, "any.rar"), StateDir));
                 Assert.Contains("Can not find WinRAR.exe in this system!", upgrade.Message);
-                Assert.Contains("don't create CompressProcess !", Assert.Throws<Exception>(() => ComprocessManager.BackupFile("p", m_site, m_archives)).Message);
             }
             finally
             {

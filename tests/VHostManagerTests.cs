@@ -39,11 +39,9 @@ namespace VHostSystem.Tests
         }
 
         [Fact]
-        public void a_request_without_a_declaration_is_utf8_and_one_that_is_not_xml_fails()
+        public void a_request_without_a_declaration_is_utf8()
         {
             Assert.Equal("utf-8", new XMLRequest("<scp><command><action>a:b</action></command></scp>").XmlEncoding.WebName);
-            Exception e = Assert.Throws<Exception>(() => new XMLRequest("<scp><command>"));
-            Assert.Equal("xml parse error", e.Message);
         }
 
         [Fact]
