@@ -205,6 +205,7 @@ namespace System.DirectoryServices
         /// <summary>Saves the entry (when it is new) and the properties changed through it.</summary>
         public void CommitChanges()
         {
+            List<PropertyValueCollection> changes = Properties.changed();
             Metabase.update(document =>
             {
                 XElement target = source(document);
@@ -216,11 +217,11 @@ namespace System.DirectoryServices
                     target.Add(created);
                     target = created;
                 }
-                foreach (PropertyValueCollection changed in Properties.changed())
+                foreach (PropertyValueCollection changed in changes)
                     Metabase.write(target, changed.PropertyName, changed.Values);
             });
             m_isNew = false;
-            foreach (PropertyValueCollection changed in Properties.changed())
+            foreach (PropertyValueCollection changed in changes)
                 changed.Changed = false;
         }
 
