@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using com.lanlato.VHost.VHostSocket.ServerManager;
@@ -164,6 +165,36 @@ namespace VHostSystem.Tests
             Assert.Equal(AppPool.Classic, again.AppPoolId);
             Assert.Equal("33", again.IdentityID);
             Assert.True(again.AccessScript);
+        }
+
+        /// <summary>What ASP.NET 2.0's registration tool in the working folder prints for the arguments.</summary>
+        private static string aspnet_regiis(string args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(Path.GetFullPath("C:/WINDOWS/Microsoft.NET/Framework/v2.0.50727/aspnet_regiis.exe"), args);
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process tool = Process.Start(start))
+            {
+                string output = tool.StandardOutput.ReadToEnd();
+                tool.WaitForExit();
+                return output;
+            }
+        }
+
+        [Fact]
+        public void a_sites_aspnet_version_is_read_set_and_cleared()
+        {
+            Server.createWebSite("34", "asp", "80", "/srv/asp", "asp.example", false);
+            Server.createWebSite("35", "asp2", "80", "/srv/asp2", "asp2.example", false);
+            // registered before AspNetManager reads the tool's listing, once in this process
+            aspnet_regiis("-s W3SVC/35/ROOT");
+            Assert.Equal("2.0.50727", site("35").AspNetVersion);
+
+            site("34").AspNetVersion = "4.0.30319";
+            Assert.Contains("W3SVC/34/ROOT/\t4.0.30319.0", aspnet_regiis("-lk"));
+            site("34").AspNetVersion = "";
+            Assert.DoesNotContain("W3SVC/34/", aspnet_regiis("-lk"));
+            Assert.Equal("", site("34").AspNetVersion);
         }
 
         [Fact]
