@@ -26,6 +26,8 @@ namespace VHostSystem.Tests
             Server.createWebSite("62", "any", "80", "/srv/a", "", false);
             Server.createWebSite("63", "stopped", "80", "/srv/s", "s.example", false);
             Server.getWebSiteByID("63").Stop();
+            Server.createWebSite("64", "unbound", "80", "/srv/u", "u.example", false);
+            Server.getWebSiteByID("64").removeBindDomain("u.example");
 
             string reply = siteList("&lt;password&gt;");
             Assert.Contains("<result code=\"2000\">", reply);
@@ -34,11 +36,11 @@ namespace VHostSystem.Tests
         }
 
         [Fact]
-        public void a_wrong_password_when_no_site_runs_is_answered_iis_is_empty()
+        public void a_wrong_password_when_no_site_runs_is_answered_password_error()
         {
             string reply = siteList("wrong");
-            Assert.Contains("<result code=\"4000\">", reply);
-            Assert.Contains("<msg>IIS is Empty!</msg>", reply);
+            Assert.Contains("<result code=\"50000\">", reply);
+            Assert.Contains("<msg>PassWord is Error!</msg>", reply);
         }
 
         [Fact]

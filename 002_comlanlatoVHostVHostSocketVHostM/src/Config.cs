@@ -61,8 +61,8 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
         /// </summary>
         public static void LoadConfig()
         {
-            // Each key is trimmed on read; a missing AppSettings key makes Trim throw, and the
-            // remaining keys after it stay unset.
+            // Each key is trimmed on read; a missing AppSettings key makes Trim throw, which is
+            // logged and thrown on to the caller.
             StringBuilder msgstr = new StringBuilder();
             try
             {
@@ -96,6 +96,7 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
             catch (Exception ex)
             {
                 LogWriter.writeLog(ex.ToString(), true);
+                throw;
             }
         }
 

@@ -17,11 +17,10 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
         /// <returns></returns>
         public string decode(string msg)
         {
-            // Invalid base64 throws FormatException here, outside the try, so the fallback does
-            // not apply to it.
-            byte[] b = Convert.FromBase64String(msg);
+            // Text that is not base64 is given back as it is.
             try
             {
+                byte[] b = Convert.FromBase64String(msg);
                 return System.Text.Encoding.GetEncoding("utf-8").GetString(b);
             }
             catch

@@ -24,6 +24,7 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
 
             StringBuilder parames = new StringBuilder();
             parames.Append("chrTitle=" + title);
+            parames.Append("&chrContent=" + WebUtility.UrlEncode(chrContent) + "&chrReceiver=" + WebUtility.UrlEncode(chrReceiver) + "&chrSendBy=" + WebUtility.UrlEncode(chrSendBy));
             byte[] bt = System.Text.Encoding.GetEncoding("utf-8").GetBytes(parames.ToString());
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(msgUrl);
             request.Method = "Post";
@@ -31,12 +32,13 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
             request.ContentLength = bt.Length;
 
 
-            // The reply is never read, so the caller gets no result from the receiving side.
-            Stream myStream = request.GetRequestStream();
-
-            myStream.Write(bt, 0, bt.Length);
-
-            myStream.Close();
+            // The reply is fetched and closed unread, so the caller gets no result from the
+            // receiving side.
+            using (Stream myStream = request.GetRequestStream())
+            {
+                myStream.Write(bt, 0, bt.Length);
+            }
+            request.GetResponse().Close();
         }
     }
 }

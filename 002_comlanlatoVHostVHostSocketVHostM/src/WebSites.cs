@@ -38,8 +38,8 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
                 // after that check passes.
                 if (child.Properties["ServerComment"].Count != 0 && !child.Properties["ServerState"][0].ToString().Equals("4"))//跳过停止的站点
                 {
-                     // A site with one binding, or none, takes the else branch, which reads
-                     // binding 0 directly.
+                     // A site with one binding takes the else branch, which reads binding 0
+                     // directly; a site with none adds nothing.
                      int num = (int)child.Properties["ServerBindings"].Count;//绑定个数
                      if (num > 1)
                      {
@@ -60,7 +60,7 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
                              }
                          }
                      }
-                     else
+                     else if (num == 1)
                      {
                          string ipStr = child.Properties["ServerBindings"][0].ToString();
                          ip = ipStr.Split(':')[2];
@@ -75,7 +75,9 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
                          }
                      }
                 }
+                child.Close();
             }
+            site.Close();
             return webDirList;
         }
     }

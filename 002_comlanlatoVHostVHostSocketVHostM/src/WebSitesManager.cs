@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Configuration;
 using System.DirectoryServices;
 using System.Security.Cryptography;
 namespace com.lanlato.VHost.VHostSocket.VHostManager
@@ -27,21 +28,16 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
             string Password = xmlrequest.getCommandElement("PassWord").Trim();
             string response=WebSites.GetIIS();
 
-            // On a correct password the list goes in the msg field with code 2000, even when the
-            // list is empty. Otherwise the code is 4000 for an empty list and 50000 for any other
-            // case.
-            if (Password.Equals("<password>"))
+            // On a correct password (the setting PassWord, else the built-in one) the list goes in
+            // the msg field with code 2000, even when the list is empty. Any other password gets
+            // 50000, whatever the list holds.
+            if (Password.Equals(ConfigurationManager.AppSettings["PassWord"] ?? "<password>"))
             {
                 return new XMLResponse(2000, response);
             }
             else
             {
-                if (string.IsNullOrEmpty(response))
-                {
-                    return new XMLResponse(4000, "IIS is Empty!");
-                }
-                else
-                    return new XMLResponse(50000, "PassWord is Error!");
+                return new XMLResponse(50000, "PassWord is Error!");
 
             }
         }

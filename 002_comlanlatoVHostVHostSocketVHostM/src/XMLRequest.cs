@@ -137,11 +137,11 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
 
                 XmlElement commandNode = rootNode["command"];
                 System.Collections.IEnumerator childenum = null;
-                // Takes the second quoted value of the declaration, so version="1.0"
+                // Takes the quoted value of the declaration's encoding, so version="1.0"
                 // encoding="GBK" gives GBK. With no declaration FirstChild is the root element,
-                // its Value is null, and UTF-8 is used.
-                System.Text.RegularExpressions.MatchCollection declMatches = System.Text.RegularExpressions.Regex.Matches(xmldoc.FirstChild.Value ?? string.Empty, "[\"|']((.|\n)*?)[\"|']");
-                string xmlEncode = declMatches.Count > 1 ? declMatches[1].Value : string.Empty;
+                // its Value is null, and UTF-8 is used, as it is for a declaration without encoding.
+                System.Text.RegularExpressions.MatchCollection declMatches = System.Text.RegularExpressions.Regex.Matches(xmldoc.FirstChild.Value ?? string.Empty, "encoding\\s*=\\s*[\"|']((.|\n)*?)[\"|']");
+                string xmlEncode = declMatches.Count > 0 ? declMatches[0].Groups[1].Value : string.Empty;
                 xmlEncode = System.Text.RegularExpressions.Regex.Replace(xmlEncode, "[\"|']", "");
                 xmlEncode = string.IsNullOrEmpty(xmlEncode) ? "UTF-8" : xmlEncode;
 
