@@ -35,26 +35,34 @@ namespace VHostSystem.Tests
             throw new Exception("the service did not listen on 7777");
         }
 
-        /// <summary>Sends one request and reads the reply until the service closes the connection.</summary>
-        public static byte[] send(byte[] request)
+        /// <summary>
+        /// Sends one request, in two writes split at the given byte with a pause between them, and
+        /// reads the reply until the service closes the connection.
+        /// </summary>
+        public static byte[] send(byte[] request, int split = 0)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", 7777))
             using (MemoryStream reply = new MemoryStream())
             {
                 NetworkStream stream = client.GetStream();
-                stream.Write(request, 0, request.Length);
+                stream.Write(request, 0, split);
+                Thread.Sleep(200);
+                stream.Write(request, split, request.Length - split);
                 stream.CopyTo(reply);
                 return reply.ToArray();
             }
         }
 
         /// <summary>
-        /// Under Mono, OnStop ends at RequestAdditionalTime (not implemented there), so the
-        /// listener's thread is ended here, as the end of the service's process ends it.
+        /// Under Mono, OnStop ends at RequestAdditionalTime (not implemented there), so its next
+        /// step is taken here: WebSitesServices.Stop closes the listener, and the listener's thread
+        /// must then end by itself.
         /// </summary>
         public void Dispose()
         {
-            ((Thread)typeof(WebSiteServer).GetField("m_WorkThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_server)).Abort();
+            ((WebSitesServices)typeof(WebSiteServer).GetField("vhostServices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_server)).Stop();
+            if (!((Thread)typeof(WebSiteServer).GetField("m_WorkThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_server)).Join(10000))
+                throw new Exception("the listener's thread did not end when the service stopped");
         }
     }
 

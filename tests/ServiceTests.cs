@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using com.lanlato.VHost.VHostSocket.ServerManager;
 using Xunit;
@@ -50,6 +51,14 @@ namespace VHostSystem.Tests
             Assert.Contains("<result code=\"4000\">", reply);
             Assert.Contains("can not find this method:nosuch", reply);
             Assert.Contains("ServerManager Version[", reply);
+        }
+
+        [Fact]
+        public void a_utf8_character_split_between_two_reads_stays_whole()
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(request("UTF-8", "no:测试"));
+            int split = Array.IndexOf(bytes, (byte)0xE6) + 1;
+            Assert.Contains("can not find this method:no测试", Encoding.UTF8.GetString(ServiceFixture.send(bytes, split)));
         }
 
         [Fact]

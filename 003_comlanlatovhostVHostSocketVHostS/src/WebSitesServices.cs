@@ -29,8 +29,8 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
             Encoding encoding = new UTF8Encoding();
             try
             {
-                handle = ((Socket)ar.AsyncState).EndAccept(ar);
-                allDone.Set();
+                try { handle = ((Socket)ar.AsyncState).EndAccept(ar); }
+                finally { allDone.Set(); }
                 handle.ReceiveTimeout = 10000;
                 handle.ReceiveBufferSize = 16384;
                 //Client IP
@@ -41,12 +41,15 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                 //读取 Socket 中的数据	
                 byte[] recvBytes = new byte[2048];
                 int recvValue = 0;
+                // UTF-8, decoded across reads, so a character split between two reads stays whole.
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 while (true)
                 {
                     System.Threading.Thread.Sleep(10);
                     recvValue = handle.Receive(recvBytes);
                     if (recvValue <= 0) break;
-                    sb.Append(Encoding.Default.GetString(recvBytes, 0, recvValue));
+                    char[] recvChars = new char[decoder.GetCharCount(recvBytes, 0, recvValue)];
+                    sb.Append(recvChars, 0, decoder.GetChars(recvBytes, 0, recvValue, recvChars, 0));
 
                     if (sb.ToString().Trim().Contains("</scp>")) {
                         break;
@@ -123,6 +126,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                     catch (Exception e)
                     {                        
                         saveLog(e.Message);
+                        handle.Close();
                     }
                 }
             }
@@ -239,11 +243,11 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                     fs.Write(data, 0, recvBytes);
                     recvBytes = s.Read(data, 0, 512);
                 }
-                if (ifilesize != fs.Length)
+                if (ifilesize != -1 && ifilesize != fs.Length)
                 {
-                    File.Delete(desFilePath);
                     fs.Close();
                     s.Close();
+                    File.Delete(desFilePath);
                     return false;
                 }
                 else
@@ -296,6 +300,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
         /// <param name="unRarPath">解压到指定的路径</param>
         public static bool unCompressRAR(string rarPath, string unRarPath)
         {
+            int exitCode;
             try
             {
                 string winRarPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName.Remove(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName.LastIndexOf('\\')) + "\\WinRAR\\WinRAR.exe";
@@ -313,6 +318,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                 ecmd.StartInfo = processinfo;
                 ecmd.Start();
                 ecmd.WaitForExit();
+                exitCode = ecmd.ExitCode;
                 ecmd.Close();
             }
             catch (Exception ex)
@@ -320,7 +326,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                 throw ex;
             }
 
-            return true;
+            return exitCode == 0;
         }
 
         /// <summary>
@@ -366,7 +372,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
         {
             //读取配置文件
             string curver = System.Configuration.ConfigurationManager.AppSettings["ver"].Trim();
-            int kicakver = Convert.ToInt32(curver.Replace(".", ""));
+            Version kicakver = new Version(curver);
             //读取检查新版本的地址
             string updateurl = System.Configuration.ConfigurationManager.AppSettings["updateurl"].Trim();
             WebClient client = new WebClient();
@@ -381,7 +387,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
             {
                 verstr = noded["ver"].InnerText;
             }
-            int newver = Convert.ToInt32(verstr.Replace(".", ""));
+            Version newver = new Version(verstr);
             saveLog("verint=" + newver + "   kicakverint=" + kicakver + "\r\n");
             
             if (newver > kicakver)
