@@ -56,9 +56,13 @@ namespace VHostSystem.Tests
         public void the_queue_refuses_jobs_past_its_limits()
         {
             ComprocessManager.InitComprocessManager("", 1, 5);
-            ComprocessManager.Comprocess("alice", m_site, m_archives);
+            Assert.ThrowsAny<Exception>(() => ComprocessManager.Comprocess("carol", Path.Combine(StateDir, "none"), m_archives));
+            Assert.ThrowsAny<Exception>(() => ComprocessManager.UnComprocess("dave", "any.rar", Path.Combine(m_site, "a.txt", "out")));
+            Assert.False(ComprocessManager.HasCompressTask("carol") || ComprocessManager.HasCompressTask("dave"));
+            Assert.True(ComprocessManager.Comprocess("alice", m_site, m_archives));
             Exception compress = Assert.Throws<Exception>(() => ComprocessManager.Comprocess("bob", m_site, m_archives));
             Assert.Equal("System Compress queue is full!", compress.Message);
+            Assert.True(ComprocessManager.UnComprocess("bob", Path.Combine(m_archives, "site.rar"), Path.Combine(StateDir, "out")));
 
             ComprocessManager.InitComprocessManager("", 0, 0);
             Exception queue = Assert.Throws<Exception>(() => ComprocessManager.UnComprocess("bob", "any.rar", m_site));
@@ -89,6 +93,7 @@ namespace VHostSystem.Tests
             Assert.Equal(packed, ComprocessManager.BudgetSize(rar, ComproessType.Comproess));
             Assert.Equal("3; 3; " + packed, ComprocessManager.GetDirectoryInfo(rar));
             Assert.Equal("2; 3; 1011", ComprocessManager.GetDirectoryInfo(m_site + Path.DirectorySeparatorChar));
+            Assert.Equal("2; 3; 1011", ComprocessManager.GetDirectoryInfo(m_site));
             Assert.Equal("sub;", ComprocessManager.getAllDerectories(m_site));
             string list = ComprocessManager.getCompressFileList(m_archives);
             Assert.Contains("site.rar," + new FileInfo(rar).Length + "," + new FileInfo(rar).LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss") + ";", list);
@@ -109,6 +114,7 @@ namespace VHostSystem.Tests
             string upgrade = Path.Combine(StateDir, "upgrade");
             Assert.True(ServerUpgrade.unCompressRAR(rar, upgrade));
             Assert.Equal("hello", File.ReadAllText(Path.Combine(upgrade, "site", "a.txt")));
+            Assert.False(ServerUpgrade.unCompressRAR(Path.Combine(StateDir, "missing.rar"), upgrade));
         }
 
         [Fact]

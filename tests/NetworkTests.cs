@@ -44,6 +44,16 @@ namespace VHostSystem.Tests
             Server.removeIP("198.51.100.9");
             Server.removeIP("198.51.100.8");
             Assert.Equal(before, Server.getIPAddressList());
+            Exception refused = Assert.Throws<Exception>(() => Server.addIP("198.51.100.9", "255.255.255.256"));
+            Assert.Contains("EnableStatic failed: 66", refused.Message);
+            Assert.Equal(before, Server.getIPAddressList());
+
+            File.WriteAllText(Path.Combine(StateDir, "NetworkAdapters.xml"), "<adapters>"
+                + "<adapter NetConnectionID=\"lan\" MACAddress=\"02:00:00:00:00:01\" IPEnabled=\"true\"><address ip=\"192.0.2.10\" subnet=\"255.255.255.0\" /></adapter>"
+                + "<adapter NetConnectionID=\"wan\" MACAddress=\"02:00:00:00:00:02\" IPEnabled=\"true\"><address ip=\"203.0.113.10\" subnet=\"255.255.255.0\" /></adapter></adapters>");
+            Server.NetConnectionID = "lan";
+            Server.addIP("192.0.2.11", "255.255.255.0");
+            Assert.Equal(new List<string> { "192.0.2.10", "192.0.2.11", "203.0.113.10" }, Server.getIPAddressList());
         }
 
         [Fact]

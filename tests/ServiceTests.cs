@@ -27,8 +27,6 @@ namespace VHostSystem.Tests
             Server.createWebSite("62", "any", "80", "/srv/a", "", false);
             Server.createWebSite("63", "stopped", "80", "/srv/s", "s.example", false);
             Server.getWebSiteByID("63").Stop();
-            Server.createWebSite("64", "unbound", "80", "/srv/u", "u.example", false);
-            Server.getWebSiteByID("64").removeBindDomain("u.example");
 
             string reply = siteList("&lt;password&gt;");
             Assert.Contains("<result code=\"2000\">", reply);

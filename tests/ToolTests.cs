@@ -16,7 +16,10 @@ namespace VHostSystem.Tests
     /// <summary>Running tools, IIS's reset command, ping, files, downloads, scripts and the update check.</summary>
     public class ToolTests : HostState
     {
-        /// <summary>Serves the given files on 127.0.0.1 at the port of the service's updateurl.</summary>
+        /// <summary>
+        /// Serves the given files on 127.0.0.1 at the port of the service's updateurl, those under
+        /// /chunked/ without a length.
+        /// </summary>
         private sealed class HttpServer : IDisposable
         {
             private readonly HttpListener m_listener = new HttpListener();
@@ -36,7 +39,10 @@ namespace VHostSystem.Tests
                         string body;
                         context.Response.StatusCode = files.TryGetValue(context.Request.Url.AbsolutePath, out body) ? 200 : 404;
                         byte[] bytes = Encoding.UTF8.GetBytes(body ?? "not found");
-                        context.Response.ContentLength64 = bytes.Length;
+                        if (context.Request.Url.AbsolutePath.StartsWith("/chunked/"))
+                            context.Response.SendChunked = true;
+                        else
+                            context.Response.ContentLength64 = bytes.Length;
                         context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                         context.Response.Close();
                     }
@@ -72,6 +78,9 @@ namespace VHostSystem.Tests
             Assert.Equal("hello world\n", Server.execute("/bin/echo", "hello world", 5));
             Assert.Contains("Cannot find the specified file", Server.execute("/no/such/tool", "", 5));
             Assert.Equal("a.log\n", Server.analyzeIISLog("/bin/echo", "a.log"));
+            System.Diagnostics.Stopwatch waited = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal("", Server.execute("/bin/sleep", "30", 1));
+            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(10));
             string started = script("started.sh");
             Server.execute(started, "");
             Assert.True(ran(started));
@@ -114,6 +123,7 @@ namespace VHostSystem.Tests
             Dictionary<string, string> files = new Dictionary<string, string>
             {
                 { "/package.rar", "package bytes" },
+                { "/chunked/package.rar", "package bytes" },
                 { "/versions.xml", "<versions><version><ver>7.0.8.2</ver></version><version><ver>7.0.8.3</ver></version></versions>" },
                 { "/config.xml", "<config><setting><uncompress>5</uncompress><other>9</other></setting></config>" }
             };
@@ -122,7 +132,11 @@ namespace VHostSystem.Tests
                 string package = Path.Combine(StateDir, "package.rar");
                 Assert.True(ServerUpgrade.getFile(Url + "/package.rar", package, ""));
                 Assert.Equal("package bytes", File.ReadAllText(package));
-                Assert.Equal(new WebSitesManager().MD5_Encode("package bytes").ToUpperInvariant(), FileGetter.getMD5code(package));
+                string md5 = new WebSitesManager().MD5_Encode("package bytes");
+                Assert.Equal(md5.ToUpperInvariant(), FileGetter.getMD5code(package));
+                Assert.True(ServerUpgrade.getFile(Url + "/chunked/package.rar", package, md5));
+                Assert.False(ServerUpgrade.getFile(Url + "/package.rar", package, "00000000000000000000000000000000"));
+                Assert.False(File.Exists(package));
                 Exception missing = Assert.Throws<Exception>(() => ServerUpgrade.getFile(Url + "/missing.rar", package, ""));
                 Assert.StartsWith("Download file " + Url + "/missing.rar failed!", missing.Message);
 

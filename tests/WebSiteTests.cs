@@ -85,7 +85,7 @@ namespace VHostSystem.Tests
 
             site("22").resetBindIP("192.0.2.5", "192.0.2.8");
             Assert.Equal(new List<string> { "", "192.0.2.8" }, site("22").getIPList());
-            Assert.Equal(new List<string> { "a.example", "192.0.2.8" }, site("22").getDomainList());
+            Assert.Equal(new List<string> { "a.example", "b.example", "192.0.2.8" }, site("22").getDomainList());
         }
 
         [Fact]
@@ -101,6 +101,7 @@ namespace VHostSystem.Tests
                 site("24").addBindDomain("www.xn--fiqs8s.example", "192.0.2.2");
                 Assert.Equal(new List<string> { "xn--fiqs8s.example", "www.xn--fiqs8s.example" }, site("24").getDomainList());
             });
+
         }
 
         [Fact]
@@ -221,6 +222,7 @@ namespace VHostSystem.Tests
                 Assert.Equal(VHostErrorMode.Custom, site("43").ErrorMode);
                 site("43").AppPoolId = AppPool.Classic;
                 Assert.Equal(ManagedPipelineMode.Integrated, site("43").Mode);
+                new WebSite2003IIS6(new System.DirectoryServices.DirectoryEntry("IIS://localhost/W3SVC/43")).Mode = ManagedPipelineMode.Classic;
             });
         }
 
@@ -262,7 +264,7 @@ namespace VHostSystem.Tests
             Assert.True(again.start());
             Assert.Equal(AppPoolState.Run, Server.getAppPool(AppPool.Classic).State);
             Assert.True(again.recycle());
-            Assert.ThrowsAny<Exception>(() => Server.getAppPool("NoSuchPool"));
+            Assert.Null(Server.getAppPool("NoSuchPool"));
         }
     }
 }

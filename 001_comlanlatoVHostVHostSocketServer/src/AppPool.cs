@@ -185,9 +185,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         {
             try
             {
-                // Starting is done by writing the state code 2, the same value AppPoolState.Run
-                // maps from.
-                m_appPoolEntry.Properties["AppPoolState"].Value=2;
+                // AppPoolState only reports the state; the pool's Start method starts it, and the
+                // state then reads 2, the value AppPoolState.Run maps from.
+                m_appPoolEntry.Invoke("Start", null);
                 m_appPoolEntry.CommitChanges();
                 return true;
             }
@@ -204,8 +204,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         {
             try
             {
-                // Stopping writes state code 4, the value AppPoolState.Stop maps from.
-                m_appPoolEntry.Properties["AppPoolState"].Value = 4;
+                // The pool's Stop method stops it; the state then reads 4, the value
+                // AppPoolState.Stop maps from.
+                m_appPoolEntry.Invoke("Stop", null);
                 m_appPoolEntry.CommitChanges();
                 return true;
             }

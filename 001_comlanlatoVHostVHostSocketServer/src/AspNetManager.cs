@@ -119,6 +119,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             // The output is read to the end before waiting, so a full pipe cannot block the child
             // process.
             p.WaitForExit();
+            p.Close();
 
             return m_AspnetVersions.Count;
         }
@@ -175,6 +176,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             }
 
             p.WaitForExit();
+            p.Close();
 
             // A bubble sort in descending ordinal string order, which puts the largest version at
             // index 0.
@@ -212,6 +214,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             p.Start();
 
             p.WaitForExit();
+            p.Close();
         }
 
         private static bool IsSafeArgument(string value)

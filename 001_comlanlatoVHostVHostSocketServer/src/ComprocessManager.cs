@@ -53,12 +53,15 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         public static bool Comprocess(string Ftpuser,string path,string file)
         {
             // GetInstance returns null when this user already has a job; that case returns false
-            // here.
+            // here. A job that throws is taken out of the queue.
             Comprocess m_comprocess = GetInstance(Ftpuser,ComproessType.Comproess);
             if (m_comprocess == null)
                 return false;
             else
-                return m_comprocess.Compress(path,file);
+            {
+                try { return m_comprocess.Compress(path,file); }
+                catch { m_dic.Remove(Ftpuser); throw; }
+            }
         }
         public static int GetActiveComperssCount(ComproessType type)
         {
@@ -211,9 +214,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         public static string GetDirectoryInfo(string targetPath)
         {
             int file_num = 0; int num = 0; long filesize = 0; long size;
-            // Any path with a file-name part, even a directory with no trailing slash, takes the
-            // archive analysis branch.
-            if (File.Exists(targetPath) || !string.IsNullOrEmpty(Path.GetFileName(targetPath)))
+            // A file, or a path with a file-name part that is not a directory, takes the archive
+            // analysis branch.
+            if (File.Exists(targetPath) || (!Directory.Exists(targetPath) && !string.IsNullOrEmpty(Path.GetFileName(targetPath))))
             {
                 Comprocess comproces = new Comprocess(key_WinRar, ComproessType.Comproess);
                 comproces.Analyze(targetPath, out num, out file_num, out size, out filesize);
@@ -228,19 +231,18 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         }
         public static Comprocess GetInstance(string FtpUser, ComproessType type)
         {
-            // Checks run in order: total capacity, then compress slots, then extract slots. A full
-            // compress queue also blocks extract requests.
+            // Checks run in order: total capacity, then the slots of the requested type.
             if (m_dic.Count >= m_maxcompress + m_maxuncompress)//队列已满
             {
                 throw new Exception("System queue is full!");
             }
 
-            if (GetCompressCount(ComproessType.Comproess) >= m_maxcompress)//压缩队满
+            if (type == ComproessType.Comproess && GetCompressCount(ComproessType.Comproess) >= m_maxcompress)//压缩队满
             {
                 throw new Exception("System Compress queue is full!");
             }
 
-            if (GetCompressCount(ComproessType.UnComproess) >= m_maxuncompress)//解压队满
+            if (type == ComproessType.UnComproess && GetCompressCount(ComproessType.UnComproess) >= m_maxuncompress)//解压队满
             {
                 throw new Exception("System UnCompress queue is full!");
             }
@@ -315,13 +317,17 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             Comprocess comprocess = GetInstance(Ftpuser, ComproessType.UnComproess);
             if (comprocess  == null)
                 return false;
-            // The target folder is created if it is missing; failures here leave the job
-            // registered in the queue.
-            if (!Directory.Exists(path))
+            // The target folder is created if it is missing; a failure here takes the job out of
+            // the queue.
+            try
             {
-                Directory.CreateDirectory(path);
+                if (!Directory.Exists(path))
+                {
+                    Directory.CreateDirectory(path);
+                }
+                return comprocess.unCompress(file, path);
             }
-            return comprocess.unCompress(file, path);
+            catch { m_dic.Remove(Ftpuser); throw; }
         }
 
     }

@@ -44,15 +44,21 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 
                     offset = stream.Read(buffer, 0, 512);//继续读取下一批字节流
                 }
-                if (fileLen != destFileStream.Length)
+                // A length of -1 means the server sent none, so there is nothing to compare.
+                if (fileLen != -1 && fileLen != destFileStream.Length)
                 {
-                    File.Delete(desFilePath);
                     destFileStream.Close();
                     stream.Close();
+                    File.Delete(desFilePath);
                     return false;
                 }
                 destFileStream.Close();
                 stream.Close();
+                if (!string.IsNullOrEmpty(md5Code) && !getMD5code(desFilePath).Equals(md5Code, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(desFilePath);
+                    return false;
+                }
                 isSuccess = true;
             }
             catch (Exception e)

@@ -25,6 +25,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             {
                 throw new Exception("Can not find WinRAR.exe in this system!");
             }
+            int exitCode;
             try
             {
                 string filePath = the_Reg.GetValue("").ToString();
@@ -44,16 +45,16 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 Process p = new Process();
                 p.StartInfo = StartInfo;
                 p.Start();
-                // Blocks until WinRAR exits. The exit code is not inspected, so true is returned
-                // even if extraction failed.
+                // Blocks until WinRAR exits; only its exit code 0 gives true.
                 p.WaitForExit();
+                exitCode = p.ExitCode;
                 p.Close();
             }
             catch (Exception e)
             {
                 throw e;
             }
-            return true;
+            return exitCode == 0;
         }
 
 

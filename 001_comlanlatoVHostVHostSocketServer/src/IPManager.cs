@@ -38,9 +38,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 file = new FileInfo(filename);
 
 
-                //如果备份文件的创建时间的日期和现在日期不相同则备份
+                //如果备份文件的最后写入日期和现在日期不相同则备份
 
-                if (System.DateTime.Now.Subtract(file.LastWriteTime).TotalDays > timeout || file.CreationTime.Day!=System.DateTime.Now.Day)
+                if (System.DateTime.Now.Subtract(file.LastWriteTime).TotalDays > timeout || file.LastWriteTime.Date!=System.DateTime.Now.Date)
                 {
                     // This reads addresses from every IP-enabled adapter, not only
                     // _NetConnectionID, even though the header names a single adapter.
@@ -120,7 +120,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// <param name="IPAddress"></param>
         static public void addIP(string IPAddress, string SubnetMask)
         {
-            Dictionary<string, string> ipSubnetList = IPManager.getIPAddrSubnetList();
+            Dictionary<string, string> ipSubnetList = IPManager.getIPAddrSubnetList(_NetConnectionID);
             // An address that is already present is ignored, and its mask is not updated.
             if (!ipSubnetList.ContainsKey(IPAddress))
             {
@@ -133,7 +133,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 
         static public void removeIP(string IPAddress)
         {
-            Dictionary<string, string> ipSubnetList = IPManager.getIPAddrSubnetList();
+            Dictionary<string, string> ipSubnetList = IPManager.getIPAddrSubnetList(_NetConnectionID);
             if (ipSubnetList.ContainsKey(IPAddress))
             {
                 ipSubnetList.Remove(IPAddress);
@@ -143,7 +143,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 
         static public void resetIP(string NewIP,string OldIP, string SubnetMask)
         {
-            Dictionary<string, string> ipSubnetList = IPManager.getIPAddrSubnetList();
+            Dictionary<string, string> ipSubnetList = IPManager.getIPAddrSubnetList(_NetConnectionID);
             //要重置成的IP不存在，添加
             if (!ipSubnetList.ContainsKey(NewIP))
             {
@@ -253,6 +253,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                         // EnableStatic replaces the adapter's whole static address list with these
                         // arrays. This is why callers pass the full list and not just the change.
                         setIP = objMO.InvokeMethod("EnableStatic", newIP, null);
+                        // 0 is done and 1 is done after a restart; any other code is an error.
+                        if (Convert.ToUInt32(setIP["ReturnValue"]) > 1)
+                            throw new Exception("EnableStatic failed: " + setIP["ReturnValue"]);
 
                        
 

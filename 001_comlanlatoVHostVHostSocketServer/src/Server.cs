@@ -235,8 +235,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 {
                     de.DeleteTree();
                 }
+                return true;
             }
-            return true;
+            return false;
         }
 
         public static void execute(string ExeFilePath, string Arguments)
@@ -262,7 +263,11 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 p.StartInfo = psi;
                 p.Start();
                 string strOutput;
-                strOutput = p.StandardOutput.ReadToEnd();
+                // A process still running after WaitSeconds is killed, which ends its output.
+                System.Threading.Tasks.Task<string> output = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(WaitSeconds * 1000))
+                    p.Kill();
+                strOutput = output.Result;
                 p.Close();
                 return strOutput;
             }
@@ -328,7 +333,8 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             DirectoryEntry child = null;
             using (DirectoryEntry objApp = new DirectoryEntry("IIS://localhost/W3SVC/AppPools"))
             {
-                child = objApp.Children.Find(Name, "IIsApplicationPool");
+                try { child = objApp.Children.Find(Name, "IIsApplicationPool"); }
+                catch { child = null; }
                 objApp.Close();
             }
 
@@ -491,7 +497,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 }
             }//end for i
 
-            int result = myTempObj[0];
+            int result = myTempObj.Length > 0 ? myTempObj[0] : 0;
             foreach (string key in pool.Keys)
             {
                 if (pool[key] == result)
@@ -768,7 +774,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             }
             catch (Exception e)
             {
-                return "ping failed:" + e.InnerException.Message;
+                return "ping failed:" + (e.InnerException ?? e).Message;
             }
 
         }
@@ -912,7 +918,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             get
             {
                 if (System.Diagnostics.FileVersionInfo.GetVersionInfo(
-                       System.IO.Path.Combine(Environment.SystemDirectory, @"inetsrv\InetMgr.exe")).FileVersion.Substring(0, 1).Equals("7"))
+                       System.IO.Path.Combine(Environment.SystemDirectory, @"inetsrv\InetMgr.exe")).FileMajorPart >= 7)
                 {
                     return IISVersion.IIS7;
                 }

@@ -58,11 +58,11 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                     fileStream.Write(buffer, 0, len);
                     len = stream.Read(buffer, 0, 512);
                 }
-                if (fileLen != fileStream.Length)
+                if (fileLen != -1 && fileLen != fileStream.Length)
                 {
-                    File.Delete(destinationFilePath);
                     fileStream.Close();
                     stream.Close();
+                    File.Delete(destinationFilePath);
                     return "";
                 }
                 fileStream.Close();
@@ -102,11 +102,11 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                     fileStream.Write(buffer, 0, len);
                     len = stream.Read(buffer, 0, 512);
                 }
-                if (fileLen != fileStream.Length)
+                if (fileLen != -1 && fileLen != fileStream.Length)
                 {
-                    File.Delete(destinationFilePath);
                     fileStream.Close();
                     stream.Close();
+                    File.Delete(destinationFilePath);
                     return "";
                 }
                 fileStream.Close();

@@ -159,7 +159,8 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             DirectoryEntry entry = null;
             using (DirectoryEntry ApplctionPoolEntry = new DirectoryEntry(@"IIS://localhost/W3SVC/AppPools"))
             {
-                entry = ApplctionPoolEntry.Children.Find(Id, "IIsApplicationPool");
+                try { entry = ApplctionPoolEntry.Children.Find(Id, "IIsApplicationPool"); }
+                catch { entry = null; }
                 ApplctionPoolEntry.Close();
             }
             if (entry != null)
@@ -176,14 +177,13 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         }
         private String getFileVersion()
         {
-            // Only the first character of the file version is kept, so 7.5 maps to "7"; a major
-            // version of 10 gives "1" and is treated as IIS6.
-            return FileVersionInfo.GetVersionInfo(Path.Combine(System.Environment.SystemDirectory, @"inetsrv\InetMgr.exe")).FileVersion.Substring(0, 1);
+            // Only the major part of the file version is kept, so 7.5 gives "7" and 10.0 gives "10".
+            return FileVersionInfo.GetVersionInfo(Path.Combine(System.Environment.SystemDirectory, @"inetsrv\InetMgr.exe")).FileMajorPart.ToString();
         }
         public IISVersion getIISVersion()
         {
-            // Any major version other than 7 falls back to IIS6.
-            if (getFileVersion().Equals("7"))
+            // IIS 7 and later take the IIS7 branch; any earlier major version falls back to IIS6.
+            if (Convert.ToInt32(getFileVersion()) >= 7)
             {
                 return IISVersion.IIS7;
             }

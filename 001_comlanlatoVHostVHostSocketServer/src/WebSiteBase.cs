@@ -98,6 +98,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             CurrentEntry.Invoke("AppDelete", null);
             m_rootEntry.Children.Remove(CurrentEntry);
             m_rootEntry.CommitChanges();
+            CurrentEntry.Close();
         }
 
 
@@ -211,6 +212,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 {
                     VirtualIISWebVirtual.Add(entry.Name);
                 }
+                entry.Close();
             }
             return VirtualIISWebVirtual;
         }
@@ -283,8 +285,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// <param name="NewIP"></param>
         public void resetBindIP(string currentIP, string NewIP)
         {
-            this.removeBindIP(currentIP);
+            // The new IP is bound first, while the domain list still holds the current IP's domains.
             this.addBindIP(NewIP);
+            this.removeBindIP(currentIP);
         }
 
         /// <summary>
@@ -558,7 +561,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             }
             set
             {
-                this.Mode = value;
+                // IIS6 has no pipeline mode, so the value is not kept.
             }
         }
 

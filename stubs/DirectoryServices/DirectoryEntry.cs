@@ -206,6 +206,8 @@ namespace System.DirectoryServices
         public void CommitChanges()
         {
             List<PropertyValueCollection> changes = Properties.changed();
+            if (changes.Any(c => c.PropertyName.Equals("AppPoolState", StringComparison.OrdinalIgnoreCase)))
+                throw new COMException("The property AppPoolState is read-only: " + m_path, unchecked((int)0x80070005));
             Metabase.update(document =>
             {
                 XElement target = source(document);
@@ -262,6 +264,11 @@ namespace System.DirectoryServices
                     return null;
                 case "recycle":
                     existing(Metabase.load());
+                    return null;
+                case "start":
+                case "stop":
+                    // an application pool's state, which only these methods change
+                    Metabase.update(tree => Metabase.write(existing(tree), "AppPoolState", new List<object> { methodName.Equals("start", StringComparison.OrdinalIgnoreCase) ? 2 : 4 }));
                     return null;
                 case "enumappsinpool":
                     XDocument document = Metabase.load();

@@ -129,13 +129,22 @@ namespace System.Management
             return new ManagementBaseObject();
         }
 
-        /// <summary>EnableStatic sets the adapter's addresses and masks to the two lists it is given.</summary>
+        /// <summary>
+        /// EnableStatic sets the adapter's addresses and masks to the two lists it is given; an IPv4
+        /// address whose mask is not an IPv4 address changes nothing and returns 66, invalid
+        /// subnet mask.
+        /// </summary>
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, object options)
         {
             GetMethodParameters(methodName);
-            m_enableStatic((string[])inParameters["IPAddress"], (string[])inParameters["SubnetMask"]);
+            string[] addresses = (string[])inParameters["IPAddress"], subnets = (string[])inParameters["SubnetMask"];
+            IPAddress parsed;
+            bool valid = Enumerable.Range(0, addresses.Length).All(i => !IPAddress.TryParse(addresses[i], out parsed) || parsed.AddressFamily != AddressFamily.InterNetwork
+                || (IPAddress.TryParse(subnets[i], out parsed) && parsed.AddressFamily == AddressFamily.InterNetwork));
+            if (valid)
+                m_enableStatic(addresses, subnets);
             ManagementBaseObject result = new ManagementBaseObject();
-            result["ReturnValue"] = 0u;
+            result["ReturnValue"] = valid ? 0u : 66u;
             return result;
         }
     }
