@@ -36,8 +36,8 @@ namespace VHostSystem.Tests
         }
 
         /// <summary>
-        /// Sends one request, in two writes split at the given byte with a pause between them, and
-        /// reads the reply until the service closes the connection.
+        /// Sends one request, in two writes split at the given byte with a pause between them when
+        /// a split is given, and reads the reply until the service closes the connection.
         /// </summary>
         public static byte[] send(byte[] request, int split = 0)
         {
@@ -45,8 +45,11 @@ namespace VHostSystem.Tests
             using (MemoryStream reply = new MemoryStream())
             {
                 NetworkStream stream = client.GetStream();
-                stream.Write(request, 0, split);
-                Thread.Sleep(200);
+                if (split > 0)
+                {
+                    stream.Write(request, 0, split);
+                    Thread.Sleep(200);
+                }
                 stream.Write(request, split, request.Length - split);
                 stream.CopyTo(reply);
                 return reply.ToArray();
