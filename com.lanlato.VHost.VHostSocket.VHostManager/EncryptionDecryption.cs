@@ -6,9 +6,9 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
     /// <summary>
     /// base64加密解密
     /// </summary>
-    public class EncryptionDecryption : IBindesh
+    public class EncryptionDecryption : IEncryptionDecryption
     {
-        #region IBindesh 成员
+        #region IEncryptionDecryption 成员
 
         /// <summary>
         /// 解密

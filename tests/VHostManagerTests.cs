@@ -72,7 +72,7 @@ namespace VHostSystem.Tests
         [Fact]
         public void base64_encodes_and_decodes_and_gives_back_text_that_is_not_base64()
         {
-            IBindesh codec = new EncryptionDecryption();
+            IEncryptionDecryption codec = new EncryptionDecryption();
             Assert.Equal("5rWL6K+VIGFiYw==", codec.encode("测试 abc"));
             Assert.Equal("测试 abc", codec.decode("5rWL6K+VIGFiYw=="));
             Assert.Equal("not base64!", codec.decode("not base64!"));

@@ -3,7 +3,7 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
     /// <summary>
     /// 加密解密接口
     /// </summary>
-    public interface IBindesh
+    public interface IEncryptionDecryption
     {
         /// <summary>
         /// 解密
