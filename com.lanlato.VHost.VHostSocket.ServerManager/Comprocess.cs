@@ -65,7 +65,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 
                 result = result.Trim();
 
-                int antinum = 0;
+                int filenum = 0;
                 int direnum = 0;
 
                 int beginindex = result.IndexOf("---\r\n");
@@ -74,7 +74,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 foreach (string info in filelist)
                 {
                     if (info.Contains(".A."))
-                    { antinum++; continue; }
+                    { filenum++; continue; }
                     if (info.Contains(".D."))
                     { direnum++; continue; }
                 }
@@ -83,7 +83,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 string[] end = result.Substring(beginindex).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (end.Length > 0)
                 {
-                    num = antinum;
+                    num = filenum;
                     dirnum = direnum;
                     long.TryParse(end[2].Trim(), out srclen);
                     long.TryParse(end[3].Trim(), out deslen);

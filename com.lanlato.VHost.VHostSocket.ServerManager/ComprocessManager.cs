@@ -38,11 +38,11 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         {
             // Backups run outside the queue, so the concurrency limits do not apply, and an empty
             // key is passed.
-            Comprocess m_Comprocess = new Comprocess("", ComproessType.Comproess);
-            if (m_Comprocess == null)
+            Comprocess comprocess = new Comprocess("", ComproessType.Comproess);
+            if (comprocess == null)
                 return false;
             else
-                return m_Comprocess.Compress(pwd,filepath,rarfile);
+                return comprocess.Compress(pwd,filepath,rarfile);
         }
 
         public static double  BudgetSize(string file,ComproessType type)
@@ -54,12 +54,12 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         {
             // GetInstance returns null when this user already has a job; that case returns false
             // here. A job that throws is taken out of the queue.
-            Comprocess m_comprocess = GetInstance(Ftpuser,ComproessType.Comproess);
-            if (m_comprocess == null)
+            Comprocess comprocess = GetInstance(Ftpuser,ComproessType.Comproess);
+            if (comprocess == null)
                 return false;
             else
             {
-                try { return m_comprocess.Compress(path,file); }
+                try { return comprocess.Compress(path,file); }
                 catch { m_dic.Remove(Ftpuser); throw; }
             }
         }

@@ -17,22 +17,22 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         public static void allotNewDiskQuota(string Disk, string UserName, int Quota)
         {
                 // Each call builds its own controller, so nothing is shared between calls.
-                DiskQuotaControlClass m_diskQuotaController = new DiskQuotaControlClass();
+                DiskQuotaControlClass diskQuotaController = new DiskQuotaControlClass();
 
                 // The second argument opens the volume for read and write, which every method here
                 // needs, including the read-only getQuotaInfo.
-                m_diskQuotaController.Initialize(Disk, true);
+                diskQuotaController.Initialize(Disk, true);
                 // Name resolution is turned off so AddUser does not wait on account lookup.
-                m_diskQuotaController.UserNameResolution = UserNameResolutionConstants.dqResolveNone;
+                diskQuotaController.UserNameResolution = UserNameResolutionConstants.dqResolveNone;
 
-                DIDiskQuotaUser m_user = m_diskQuotaController.AddUser(UserName);
+                DIDiskQuotaUser user = diskQuotaController.AddUser(UserName);
                 // Quota is in megabytes, so 100 becomes a limit of 104857600 bytes.
-                m_user.QuotaLimit =Convert.ToDouble(Quota)*1024*1024;
+                user.QuotaLimit =Convert.ToDouble(Quota)*1024*1024;
                 // The warning threshold is the limit divided by 1.2. For 120 MB it is 100 MB,
                 // about 83% of the limit.
-                m_user.QuotaThreshold = Convert.ToDouble(Quota) / 1.2 * 1024 * 1024;
-                m_user = null;
-                m_diskQuotaController = null;
+                user.QuotaThreshold = Convert.ToDouble(Quota) / 1.2 * 1024 * 1024;
+                user = null;
+                diskQuotaController = null;
         }
 
         /// <summary>
@@ -44,16 +44,16 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         public static QuotaInfo getQuotaInfo(string Disk, string UserName)
         {
             QuotaInfo info = new QuotaInfo();
-                DiskQuotaControlClass m_diskQuotaController = new DiskQuotaControlClass();
-                m_diskQuotaController.Initialize(Disk, true);
+                DiskQuotaControlClass diskQuotaController = new DiskQuotaControlClass();
+                diskQuotaController.Initialize(Disk, true);
                 // This throws if the logon name cannot be translated to a SID.
-                DIDiskQuotaUser m_user = m_diskQuotaController.FindUser(m_diskQuotaController.TranslateLogonNameToSID(UserName));
+                DIDiskQuotaUser user = diskQuotaController.FindUser(diskQuotaController.TranslateLogonNameToSID(UserName));
                 // Bytes are converted to megabytes to match the units QuotaInfo documents.
-                info.ExpendedQuota = Convert.ToDouble(m_user.QuotaUsed) / 1024d / 1024d;
-                info.TotalQuota = Convert.ToDouble(m_user.QuotaLimit) / 1024d / 1024d;
-                m_user.Invalidate();
-                m_user = null;
-                m_diskQuotaController = null;
+                info.ExpendedQuota = Convert.ToDouble(user.QuotaUsed) / 1024d / 1024d;
+                info.TotalQuota = Convert.ToDouble(user.QuotaLimit) / 1024d / 1024d;
+                user.Invalidate();
+                user = null;
+                diskQuotaController = null;
 
                 return info;
         }
@@ -65,16 +65,16 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// <param name="UserName">user name</param>
         public static void deleteQuota(string Disk, string UserName)
         {
-                DiskQuotaControlClass m_diskQuotaController = new DiskQuotaControlClass();
-                m_diskQuotaController.Initialize(Disk, true);
-                DIDiskQuotaUser m_user = m_diskQuotaController.FindUser(m_diskQuotaController.TranslateLogonNameToSID(UserName));
+                DiskQuotaControlClass diskQuotaController = new DiskQuotaControlClass();
+                diskQuotaController.Initialize(Disk, true);
+                DIDiskQuotaUser user = diskQuotaController.FindUser(diskQuotaController.TranslateLogonNameToSID(UserName));
                 // A missing user is ignored, so deleting a quota twice does not throw.
-                if (m_user!= null)
+                if (user!= null)
                 {
-                    m_diskQuotaController.DeleteUser(m_user);
-                    m_user = null;
+                    diskQuotaController.DeleteUser(user);
+                    user = null;
                 }
-                m_diskQuotaController = null;
+                diskQuotaController = null;
         }
 
         /// <summary>
@@ -87,19 +87,19 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         public static void resetQuota(string Disk, string UserName, int TotalQuota, int UsedQuota)
         {
            
-                DiskQuotaControlClass m_diskQuotaController = new DiskQuotaControlClass();
-                m_diskQuotaController.Initialize(Disk, true);
+                DiskQuotaControlClass diskQuotaController = new DiskQuotaControlClass();
+                diskQuotaController.Initialize(Disk, true);
 
-                DIDiskQuotaUser m_user = m_diskQuotaController.FindUser(m_diskQuotaController.TranslateLogonNameToSID(UserName));
+                DIDiskQuotaUser user = diskQuotaController.FindUser(diskQuotaController.TranslateLogonNameToSID(UserName));
                 // Unlike allotNewDiskQuota, this requires an existing quota entry for the user.
-                if (m_user == null)
+                if (user == null)
                     throw new Exception("no quota information of this user");
 
-                m_user.QuotaLimit = Convert.ToDouble(TotalQuota) * 1024 * 1024;
-                m_user.QuotaThreshold = Convert.ToDouble(TotalQuota) / 1.2 * 1024 * 1024;
-                m_user.Invalidate();
-                m_user = null;
-                m_diskQuotaController = null;
+                user.QuotaLimit = Convert.ToDouble(TotalQuota) * 1024 * 1024;
+                user.QuotaThreshold = Convert.ToDouble(TotalQuota) / 1.2 * 1024 * 1024;
+                user.Invalidate();
+                user = null;
+                diskQuotaController = null;
         }
 
         /// <summary>
@@ -111,18 +111,18 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         public static void setQuota(string Disk, string UserName, int Quota)
         {
           
-                DiskQuotaControlClass m_diskQuotaController = new DiskQuotaControlClass();
-                m_diskQuotaController.Initialize(Disk, true);
+                DiskQuotaControlClass diskQuotaController = new DiskQuotaControlClass();
+                diskQuotaController.Initialize(Disk, true);
 
-                DIDiskQuotaUser m_user = m_diskQuotaController.FindUser(m_diskQuotaController.TranslateLogonNameToSID(UserName));
-                if (m_user == null)
+                DIDiskQuotaUser user = diskQuotaController.FindUser(diskQuotaController.TranslateLogonNameToSID(UserName));
+                if (user == null)
                     throw new Exception("no quota information of this user");
 
-                m_user.QuotaLimit = Convert.ToDouble(Quota) * 1024 * 1024;
-                m_user.QuotaThreshold = Convert.ToDouble(Quota) / 1.2 * 1024 * 1024;
-                m_user.Invalidate();
-                m_user = null;
-                m_diskQuotaController = null;
+                user.QuotaLimit = Convert.ToDouble(Quota) * 1024 * 1024;
+                user.QuotaThreshold = Convert.ToDouble(Quota) / 1.2 * 1024 * 1024;
+                user.Invalidate();
+                user = null;
+                diskQuotaController = null;
 
           
         }

@@ -7,15 +7,15 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 {
     public class FileUnCompresser 
     {
-        private static RegistryKey the_Reg = null;
+        private static RegistryKey m_WinRARKey = null;
         static private bool isExists()
         {
             // WinRAR is located through its App Paths registry entry. The default value holds the
             // full path to WinRAR.exe.
-            the_Reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\WinRAR.exe");
+            m_WinRARKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\WinRAR.exe");
             // The opened key is kept in a static field, so that unCompressRAR can read the path
             // and then close the key.
-            return the_Reg != null && !string.IsNullOrEmpty(Convert.ToString(the_Reg.GetValue("")));
+            return m_WinRARKey != null && !string.IsNullOrEmpty(Convert.ToString(m_WinRARKey.GetValue("")));
         }
 
 
@@ -28,9 +28,9 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             int exitCode;
             try
             {
-                string filePath = the_Reg.GetValue("").ToString();
+                string filePath = m_WinRARKey.GetValue("").ToString();
                 // Closed right after use. Each call reopens the key through isExists.
-                the_Reg.Close();
+                m_WinRARKey.Close();
                 if (!System.IO.Directory.Exists(unRarPath))
                 {
                     System.IO.Directory.CreateDirectory(unRarPath);

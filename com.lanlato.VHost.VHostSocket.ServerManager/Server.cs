@@ -552,10 +552,10 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 
             if (_NicConfig.Length > 0 && _NicConfig.Contains("|"))
             {
-                foreach (string konfig in _NicConfig.Split('|'))
+                foreach (string cardConfig in _NicConfig.Split('|'))
                 {
                     List<string> list = new List<string>();
-                    list = GetNetIPList(konfig, out cardID);
+                    list = GetNetIPList(cardConfig, out cardID);
 
                     foreach (string ip in list)
                     {

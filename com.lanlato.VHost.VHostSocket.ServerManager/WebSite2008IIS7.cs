@@ -16,7 +16,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// </summary>
         private Configuration m_AppHostConfiguration;
         private Microsoft.Web.Administration.ServerManager m_IISManager;
-        private ConfigurationSection y_ConfigurationSection;
+        private ConfigurationSection m_HttpErrorsSection;
 
         /// <summary>
         /// Both constructors call init, so a failure to open the IIS configuration surfaces from
@@ -180,14 +180,14 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             {
                 // The section is read at the site path named by ServerComment, so that value must
                 // match the IIS site name.
-                y_ConfigurationSection = m_AppHostConfiguration.GetSection("system.webServer/httpErrors", this.ServerComment);
-                return (VHostErrorMode)y_ConfigurationSection.GetAttributeValue("errorMode");
+                m_HttpErrorsSection = m_AppHostConfiguration.GetSection("system.webServer/httpErrors", this.ServerComment);
+                return (VHostErrorMode)m_HttpErrorsSection.GetAttributeValue("errorMode");
             }
             set {
                 // The enum name is written as text, e.g. Custom gives "Custom".
                 String errorMode = Convert.ToString(value);
-                y_ConfigurationSection = m_AppHostConfiguration.GetSection("system.webServer/httpErrors", this.ServerComment);
-                y_ConfigurationSection.SetAttributeValue("errorMode", errorMode);
+                m_HttpErrorsSection = m_AppHostConfiguration.GetSection("system.webServer/httpErrors", this.ServerComment);
+                m_HttpErrorsSection.SetAttributeValue("errorMode", errorMode);
                 m_IISManager.CommitChanges();
             }
         }

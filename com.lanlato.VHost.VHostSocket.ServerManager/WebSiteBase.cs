@@ -205,16 +205,16 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// <returns></returns>
         public List<string> getVirtualDirList()
         {
-            List<string> VirtualIISWebVirtual = new List<string>();
+            List<string> virtualDirList = new List<string>();
             foreach (DirectoryEntry entry in m_rootEntry.Children)
             {
                 if (entry.Properties["KeyType"][0].Equals("IIsWebVirtualDir"))
                 {
-                    VirtualIISWebVirtual.Add(entry.Name);
+                    virtualDirList.Add(entry.Name);
                 }
                 entry.Close();
             }
-            return VirtualIISWebVirtual;
+            return virtualDirList;
         }
 
 

@@ -372,7 +372,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
         {
             //读取配置文件
             string curver = System.Configuration.ConfigurationManager.AppSettings["ver"].Trim();
-            Version kicakver = new Version(curver);
+            Version currentver = new Version(curver);
             //读取检查新版本的地址
             string updateurl = System.Configuration.ConfigurationManager.AppSettings["updateurl"].Trim();
             WebClient client = new WebClient();
@@ -388,9 +388,9 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                 verstr = noded["ver"].InnerText;
             }
             Version newver = new Version(verstr);
-            saveLog("verint=" + newver + "   kicakverint=" + kicakver + "\r\n");
+            saveLog("verint=" + newver + "   kicakverint=" + currentver + "\r\n");
             
-            if (newver > kicakver)
+            if (newver > currentver)
             {
                 return true;
             }
