@@ -151,8 +151,8 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
                 // reports UnKnown.
                 switch (Convert.ToInt32(m_appPoolEntry.Properties["AppPoolState"][0]))
                 {
-                    case 2: return AppPoolState.Run;
-                    case 4: return AppPoolState.Stop;
+                    case (int)AppPoolState.Run: return AppPoolState.Run;
+                    case (int)AppPoolState.Stop: return AppPoolState.Stop;
                     default:
                         return AppPoolState.UnKnown;
                 }

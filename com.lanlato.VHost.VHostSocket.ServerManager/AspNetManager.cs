@@ -79,8 +79,8 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 
             m_AspnetVersions = new Dictionary<string, string>();
 
-            string filename = string.Format(@"C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727\aspnet_regiis.exe");
-            string param = string.Format("-lk");
+            string filename = @"C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727\aspnet_regiis.exe";
+            string param = "-lk";
 
             Process p = new Process();
 
@@ -149,8 +149,8 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         {
             m_versions = new List<string>();
             string line = "";
-            string filename = string.Format(@"C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727\aspnet_regiis.exe");
-            string param = string.Format("-lv");
+            string filename = @"C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727\aspnet_regiis.exe";
+            string param = "-lv";
 
             Process p = new Process();
 

@@ -156,16 +156,14 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         public bool Compress(string pwd,string filepath, string rarfile)
         {
             bool isrt;
-            DateTime bef = DateTime.Now;
             if (!(File.Exists(filepath) || Directory.Exists(filepath)))
                 throw new Exception("Can not find file: " + filepath);
             try
             {
 
                 //注意下面两个属性的设置 
-                string mname = Path.GetFileName(filepath);
                 m_process.StartInfo.WorkingDirectory = rarfile;//压缩后的文件生成的路径 
-                m_process.StartInfo.Arguments = string.Format("a {0} -y -m0 -- {1} {2}", QuoteArgument("-p" + pwd), QuoteArgument(mname + ".rar"), QuoteArgument(filepath));//设置参数
+                m_process.StartInfo.Arguments = string.Format("a {0} -y -m0 -- {1} {2}", QuoteArgument("-p" + pwd), QuoteArgument(Path.GetFileName(filepath) + ".rar"), QuoteArgument(filepath));//设置参数
 
                 //执行操作 
                 m_process.Start();
@@ -261,9 +259,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
 
         public Process GetProcess(int Id)
         {
-            Process[] allp = Process.GetProcesses();
-
-            foreach (Process p in allp)
+            foreach (Process p in Process.GetProcesses())
             {
                 if (p.Id == Id)
                 {

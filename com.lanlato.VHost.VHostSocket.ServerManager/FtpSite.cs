@@ -133,7 +133,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         {
             // ServerState values written here: 2 start, 4 stop, 6 pause. The change takes effect
             // on commit.
-            this.m_siteEntry.Properties["ServerState"][0] = 6;
+            this.m_siteEntry.Properties["ServerState"][0] = (int)WebSiteState.Pause;
             this.m_siteEntry.CommitChanges();
         }
         /// <summary>
@@ -141,7 +141,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// </summary>
         public void Start()
         {
-            this.m_siteEntry.Properties["ServerState"][0] = 2;
+            this.m_siteEntry.Properties["ServerState"][0] = (int)WebSiteState.Run;
             this.m_siteEntry.CommitChanges();
         }
         /// <summary>
@@ -149,7 +149,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// </summary>
         public void Stop()
         {
-            this.m_siteEntry.Properties["ServerState"][0] = 4;
+            this.m_siteEntry.Properties["ServerState"][0] = (int)WebSiteState.Stop;
             this.m_siteEntry.CommitChanges();
         }
         void IDisposable.Dispose()

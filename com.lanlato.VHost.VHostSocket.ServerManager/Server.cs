@@ -434,7 +434,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         }
         public static FtpSite getFtpSite(string FtpSiteId)
         {
-            return new FtpSite(new DirectoryEntry("IIS://localhost/MSFTPSVC/" + FtpSiteId)); ;
+            return new FtpSite(new DirectoryEntry("IIS://localhost/MSFTPSVC/" + FtpSiteId));
         }
 
         /// <summary>

@@ -223,7 +223,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
         /// </summary>
         public void Pause()
         {
-            m_siteEntry.Properties["ServerState"][0] = 6;
+            m_siteEntry.Properties["ServerState"][0] = (int)WebSiteState.Pause;
             m_siteEntry.CommitChanges();
         }
 
@@ -344,7 +344,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             bool isStart = false;
             try
             {
-                m_siteEntry.Properties["ServerState"][0] = 2;
+                m_siteEntry.Properties["ServerState"][0] = (int)WebSiteState.Run;
                 m_siteEntry.CommitChanges();
                 isStart = true;
             }
@@ -364,7 +364,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             bool isStop = false;
             try
             {
-                m_siteEntry.Properties["ServerState"][0] = 4;
+                m_siteEntry.Properties["ServerState"][0] = (int)WebSiteState.Stop;
                 m_siteEntry.CommitChanges();
                 isStop = true;
             }

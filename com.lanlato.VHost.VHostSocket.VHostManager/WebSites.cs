@@ -40,7 +40,7 @@ namespace com.lanlato.VHost.VHostSocket.VHostManager
                 {
                      // A site with one binding takes the else branch, which reads binding 0
                      // directly; a site with none adds nothing.
-                     int num = (int)child.Properties["ServerBindings"].Count;//绑定个数
+                     int num = child.Properties["ServerBindings"].Count;//绑定个数
                      if (num > 1)
                      {
                          for (int i = 0; i < num; i++)

@@ -58,7 +58,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                 }
                 string recvData = sb.ToString();
                 saveLog("ReceiveData:"+recvData);
-                if (recvData.ToString().Trim().Length == 0) {
+                if (recvData.Trim().Length == 0) {
                     throw new Exception("send no data!");
                 }
                 //Trim the 1th data
@@ -118,8 +118,7 @@ namespace com.lanlato.vhost.VHostSocket.VHostSystemService
                         byte[] returnData = responseData.toBytes();
                         handle.Send(returnData);
                         IPEndPoint ipend = (IPEndPoint)handle.RemoteEndPoint;
-                        string str3 = "SendTo(debug3):" + ipend.Address.ToString() + ":" + ipend.Port.ToString();
-                        saveLog(str3);
+                        saveLog("SendTo(debug3):" + ipend.Address.ToString() + ":" + ipend.Port.ToString());
                         handle.Shutdown(SocketShutdown.Both);
                         handle.Close();
                     }
