@@ -40,7 +40,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             }
             set
             {
-                m_userEntry.Properties["Description"][0] = (object)value;
+                m_userEntry.Properties["Description"][0] = value;
                 m_userEntry.CommitChanges();
             }
         }
@@ -55,7 +55,7 @@ namespace com.lanlato.VHost.VHostSocket.ServerManager
             }
             set
             {
-                m_userEntry.Properties["HomeDirectory"][0] = (object)value;
+                m_userEntry.Properties["HomeDirectory"][0] = value;
                 m_userEntry.CommitChanges();
             }
         }
